@@ -10,6 +10,7 @@ using Microsoft.Win32;
 using MisaBex;
 using MisaBex.Crypto;
 using MisaBex.Logical;
+using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace BigMail
 {
@@ -325,7 +326,7 @@ namespace BigMail
 				// STAGE 2  - encrypt the configuration file using our BigMail config machine encryption key
 				UTF8Encoding utfEnc = new UTF8Encoding();
 				byte[] plainData = utfEnc.GetBytes(plainTextContent);
-				byte[] encryptedData = CW.Encrypt(plainData, "Rijndael", "Bmc_Rij");
+				byte[] encryptedData = CW.Encrypt(plainData, "Rijndael", "BMC_KEY_PLACEHOLDER");
 
 				//save the encrypted configuration file
 				using (FileStream fs = File.Create(cfgPath)) 

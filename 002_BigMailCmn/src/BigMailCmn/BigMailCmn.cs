@@ -380,7 +380,8 @@ namespace BigMailCmn {
 
                 // cycle thru 
                 foreach (string s in ContextMenus) {
-                    if (s == "BIGMAILContextMenu") {
+                    // key names do not depend on case
+                    if (String.Compare(s, "BIGMAILContextMenu", true) == 0) {
                         return true;
                     }
                 }

@@ -289,8 +289,14 @@ namespace MisaBex.Crypto
 					percent = (int)((position*100)/(fileSize));
 				}
                 
+				// The size returned is that of the encrypted output, which readers take as
+				// the length of the encrypted data
 				if(crypt != null)
+				{
+					CStream.FlushFinalBlock();
+					fileSize = FileOut.Position;
 					CStream.Close();
+				}
 
 				status = "Done";
 				return fileSize.ToString() + ";" + fileCrc + ";";
