@@ -75,10 +75,10 @@ namespace BigMailBG
 				IAsyncResult iar;
 				int uploadResult;
 				status = "Connecting to " + gVar.Server;
-				// Details[8] is the archive's base name and Details[9] the display name passed to
+				// Details[8] is the .bma file's name and Details[9] the display name passed to
 				// the transfer.
-				string uploadFile = Details[8] + ".bma";
-				string bmaFile = BmaPath + Details[8] + ".bma";
+				string uploadFile = Details[8];
+				string bmaFile = BmaPath + Details[8];
   
 				// Any other server type leaves the status at "Connecting to" and uploads nothing.
 				switch(gVar.ServerType)

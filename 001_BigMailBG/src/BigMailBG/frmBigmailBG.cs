@@ -228,7 +228,8 @@ namespace BigMailBG
                         }
                         while ((!(this.gVar.Registered == "Freeware")) && (!(this.gVar.Registered == "Licensed")));
 
-                        this.regis = true;
+                        // A cancelled dialog leaves the loop unregistered.
+                        this.regis = (this.gVar.Registered == "Freeware") || (this.gVar.Registered == "Licensed");
                     }
                 }
 
@@ -869,6 +870,13 @@ namespace BigMailBG
 				Process[] p = Process.GetProcessesByName( Process.GetCurrentProcess().ProcessName );
 
 				int procnum = p.Length;
+
+				// Under Mono every process is named after the runtime, so a running instance is
+				// also found by the channel it listens on.
+				if(procnum == 1 && CopyData.Listening("BigMailChannel"))
+				{
+					procnum = 2;
+				}
 
 				if(procnum == 1)
 				{
@@ -2423,44 +2431,8 @@ namespace BigMailBG
 
 		private void NotifyBalloon(string Title, string Info, BalloonMessageType Type, Int32 Timeout)
 		{
-			System.Type notifyType = this.notifyIcon1.GetType();
-
-			// NotifyIcon keeps its window and icon id in private fields. Both are read by
-			// reflection so the native call can address the same tray icon.
-			IntPtr dwHand = ((NativeWindow)notifyType.GetField("window", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.notifyIcon1)).Handle;
-
-			Int32 id = (Int32)notifyType.GetField("id", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.notifyIcon1);
-
-			NOTIFYICONDATA notif;
-
-			notif.cbSize = 0;
-			notif.dwInfoFlags = 0;
-			notif.dwState = 0;
-			notif.dwStateMask = 0;
-			notif.hIcon = System.IntPtr.Zero;
-			notif.szTip = "";
-			// This callback value and uTimeout are not part of uFlags, which is NIF_INFO only, so
-			// only the balloon text and title are applied.
-			notif.uCallbackMessage = (System.IntPtr)512;
-			notif.szInfoTitle = Title;
-			notif.uTimeout = Timeout;
-
-			notif.hwnd = dwHand;
-
-			notif.uID = id;
-			notif.dwInfoFlags = (int)Type;
-			notif.uTimeout = 5;
-			notif.szInfo = Info;
-
-            notif.uFlags = frmBigmailBG.NIF_INFO;
-
-			// cbSize is taken from the finished struct, so it must be set after all fields are
-			// assigned.
-			notif.cbSize = Marshal.SizeOf(notif);
-
-			// Shell_NotifyIconA is the ANSI entry point, so the text fields are marshalled as
-			// ANSI.
-			Shell_NotifyIconA(frmBigmailBG.NIM_MODIFY, ref notif);
+			// BalloonMessageType's values are those of ToolTipIcon.
+			this.notifyIcon1.ShowBalloonTip(Timeout, Title, Info, (ToolTipIcon)Type);
 		}
 
 
@@ -2490,12 +2462,9 @@ namespace BigMailBG
 					lviSubItemHit  = ListItem.SubItems[j];
 
 					lAreaRect = new RECT();
-					// top carries the index of the subitem whose bounds are requested; the call
-					// fills in left and right.
-					lAreaRect.top = j; 
-					lAreaRect.left = 0; 
-  
-					SendMessage(listView1.Handle,4152,ListItem.Index, ref lAreaRect);
+					// The subitem's bounds give its left and right.
+					lAreaRect.left = lviSubItemHit.Bounds.Left;
+					lAreaRect.right = lviSubItemHit.Bounds.Right;
 
 					// A point to the left of column 1 can only be in the hidden column 0.
 					if(pt.X < lAreaRect.left)
@@ -2701,6 +2670,9 @@ namespace BigMailBG
 							{
 								using (StreamWriter sw = File.CreateText(tempfile))
 								{
+									// The user file's lines end in "\r\n", which its readers split on.
+									sw.NewLine = "\r\n";
+
 									//Write the first line to the new file (files left on server, space used, last updated)
 									sw.WriteLine(sr.ReadLine());
 

@@ -831,7 +831,15 @@ namespace MisaBex.Crypto
 		{
 			get
 			{
-				return crypto.Status;
+				// As Percent: no status before a crypt has started
+				try
+				{
+					return crypto.Status;
+				}
+				catch
+				{
+					return "";
+				}
 			}
 			set
 			{

@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Text;
-using System.Web;
 
 namespace BigMailCmn.Http {
 
@@ -38,7 +37,7 @@ namespace BigMailCmn.Http {
 
                 long offset = 0;
                 if (Resume) {
-                    offset = long.Parse(this.Ask(Url + "?action=size&file=" + HttpUtility.UrlEncode(FileSave), "GET", null));
+                    offset = long.Parse(this.Ask(Url + "?action=size&file=" + Uri.EscapeDataString(FileSave), "GET", null));
                 }
 
                 using (FileStream fs = File.OpenRead(FileUp)) {
@@ -57,7 +56,7 @@ namespace BigMailCmn.Http {
                         body.Position = 0;
                     }
 
-                    request = (HttpWebRequest) WebRequest.Create(Url + "?file=" + HttpUtility.UrlEncode(FileSave) + "&offset=" + offset);
+                    request = (HttpWebRequest) WebRequest.Create(Url + "?file=" + Uri.EscapeDataString(FileSave) + "&offset=" + offset);
                     request.Method = "POST";
                     request.AllowWriteStreamBuffering = false;
                     request.ContentLength = body.Length - body.Position;
@@ -104,7 +103,7 @@ namespace BigMailCmn.Http {
                     offset = new FileInfo(FileSave).Length;
                 }
 
-                request = (HttpWebRequest) WebRequest.Create(Url + "?file=" + HttpUtility.UrlEncode(FileDown));
+                request = (HttpWebRequest) WebRequest.Create(Url + "?file=" + Uri.EscapeDataString(FileDown));
                 if (offset > 0) {
                     request.AddRange(offset);
                 }
@@ -154,7 +153,7 @@ namespace BigMailCmn.Http {
 
             try {
                 status = "Connecting to " + Url;
-                this.Ask(Url + "?action=delete&file=" + HttpUtility.UrlEncode(FileName), "POST", "");
+                this.Ask(Url + "?action=delete&file=" + Uri.EscapeDataString(FileName), "POST", "");
                 status = "Done";
                 return true;
             }
@@ -187,9 +186,9 @@ namespace BigMailCmn.Http {
 
             try {
                 this.Ask(url + "?action=confirm", "POST",
-                         "file=" + HttpUtility.UrlEncode(fileName) +
-                         "&sender=" + HttpUtility.UrlEncode(sendersEmail) +
-                         "&user=" + HttpUtility.UrlEncode(usersEmail));
+                         "file=" + Uri.EscapeDataString(fileName) +
+                         "&sender=" + Uri.EscapeDataString(sendersEmail) +
+                         "&user=" + Uri.EscapeDataString(usersEmail));
                 status = "Done";
                 return true;
             }
