@@ -90,6 +90,8 @@ namespace BigMail.Tests
 			}
 			finally
 			{
+				// later launches find no running instance
+				File.Delete(Path.Combine(Path.GetTempPath(), "BigMailChannel.channel"));
 				foreach (Process p in new[] { first, second })
 				{
 					try { Process.GetProcessById(p.Id).Kill(); } catch { }
@@ -244,6 +246,7 @@ namespace BigMail.Tests
 				}
 			}))
 			{
+				RestoreConfiguration();
 				f = new frmBigmailBG(new string[0]);
 			}
 

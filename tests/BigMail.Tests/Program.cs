@@ -79,6 +79,7 @@ namespace BigMail.Tests
 		/// </summary>
 		public static frmBigmailBG MakeForm(Globals g)
 		{
+			RestoreConfiguration();
 			frmBigmailBG f = (frmBigmailBG) FormatterServices.GetUninitializedObject(typeof(frmBigmailBG));
 			typeof(Form).GetConstructor(Type.EmptyTypes).Invoke(f, null);
 			Set(f, "update", true);
@@ -96,6 +97,53 @@ namespace BigMail.Tests
 			}
 			Set(f, "copyData", new CopyData());
 			return f;
+		}
+
+		// Under Mono, System.Web puts a configuration system of its own in place once
+		// HttpUtility has encoded something (CmnUpload's retrieve link), and the forms would no
+		// longer find BigMailBG's appSettings in the test's configuration.
+		private static readonly FieldInfo configSystem = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+		private static readonly object clientConfiguration = configSystem.GetValue(null);
+
+		public static void RestoreConfiguration()
+		{
+			configSystem.SetValue(null, clientConfiguration);
+		}
+
+		// The BigMailBG processes that started since the ids in before were taken, ended by id;
+		// returns their command lines
+		public static string[] EndBigMailBG(int[] before)
+		{
+			System.Collections.Generic.List<string> ended = new System.Collections.Generic.List<string>();
+			foreach (Process p in Process.GetProcesses())
+			{
+				try
+				{
+					string command = File.ReadAllText("/proc/" + p.Id + "/cmdline").Replace('\0', ' ');
+					if (!before.Contains(p.Id) && command.Contains("BigMailBG.exe"))
+					{
+						p.Kill();
+						ended.Add(command);
+					}
+				}
+				catch { }
+			}
+			return ended.ToArray();
+		}
+
+		public static int[] ProcessIds()
+		{
+			return Process.GetProcesses().Select(p => p.Id).ToArray();
+		}
+
+		/// <summary>
+		/// The descriptor of a .bma or .bmc in its 17 fields, read as BigMailBG reads it.
+		/// </summary>
+		public static string[] Details(Globals g, string descriptor)
+		{
+			frmBigmailBG f = (frmBigmailBG) FormatterServices.GetUninitializedObject(typeof(frmBigmailBG));
+			Set(f, "logger", new Logger(g));
+			return (string[]) Call(f, "GetBmcDetails", (string) Call(f, "isBmc", descriptor));
 		}
 
 		public static ArrayList Transfers(frmBigmailBG f, string list)

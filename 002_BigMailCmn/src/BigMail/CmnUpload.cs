@@ -442,6 +442,8 @@ namespace BigMail
 					{		
 						using (StreamWriter sw = File.CreateText(tempSavePath))
 						{		
+							// The user file's lines end in "\r\n", which its readers split on.
+							sw.NewLine = "\r\n";
 							string line = sr.ReadLine();
 							string userExpireTime = l.nextSubString(ref line, ";");
 							string userPass = l.nextSubString(ref line, ";");
@@ -535,7 +537,8 @@ namespace BigMail
 				_assembly = System.Reflection.Assembly.GetExecutingAssembly();
 
 				string exePath = "";
-				exePath = Path.GetDirectoryName(_assembly.Location) + "\\";
+				// The platform's separator: BigMailBG.exe finds its assemblies in the folder of this path
+				exePath = Path.GetDirectoryName(_assembly.Location) + Path.DirectorySeparatorChar;
 				string bgLoc    = "upload \"" + outPath + "\"";
 				System.Diagnostics.Process.Start(exePath + "BigMailBG.exe", bgLoc );
 				return result;

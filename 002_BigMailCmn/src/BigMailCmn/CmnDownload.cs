@@ -195,7 +195,8 @@ namespace BigMailCmn
 
 				Assembly executingAssembly = System.Reflection.Assembly.GetExecutingAssembly();
 				string path = "";
-				path = Path.GetDirectoryName(executingAssembly.Location) + "\\";
+				// The platform's separator: BigMailBG.exe finds its assemblies in the folder of this path
+				path = Path.GetDirectoryName(executingAssembly.Location) + Path.DirectorySeparatorChar;
 
 				if (File.Exists(bmaTmpPath))
 				{
