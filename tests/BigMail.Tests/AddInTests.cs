@@ -52,14 +52,6 @@ namespace BigMail.Tests
 			return Directory.Exists(dir) ? Directory.GetFiles(dir) : new string[0];
 		}
 
-		private byte[] PlainFile(Globals g, string name, int size)
-		{
-			byte[] data = new byte[size];
-			new Random(size).NextBytes(data);
-			File.WriteAllBytes(g.TempDir + name, data);
-			return data;
-		}
-
 		[Theory]
 		[InlineData("ftp")]
 		[InlineData("http")]
@@ -138,8 +130,8 @@ namespace BigMail.Tests
 		private Download Retrieve(Globals g, string password, Action<string> onServer = null)
 		{
 			Download d = new Download();
-			d.Plain = PlainFile(g, "data.bin", 40000);
 			string[] files = MakeBma(g, "data.bin", 40000);
+			d.Plain = File.ReadAllBytes(g.TempDir + "data.bin");
 			string bma = ServerRoot(servers, g) + Path.GetFileName(files[0]);
 			File.Copy(files[0], bma, true);
 			if (onServer != null) onServer(bma);

@@ -45,14 +45,21 @@ namespace BigMail.Tests
 			return g.ServerType == "http" ? servers.HttpRoot : servers.FtpRoot;
 		}
 
+		// A file of random bytes in the temp folder
+		public static byte[] PlainFile(Globals g, string name, int size)
+		{
+			byte[] data = new byte[size];
+			new Random(size).NextBytes(data);
+			File.WriteAllBytes(g.TempDir + name, data);
+			return data;
+		}
+
 		// A file of random bytes in the temp folder, encrypted into a .bma with its descriptor by
 		// CmnUpload as the add-in does; returns the .bma's and the .bmc's paths and the line for
 		// the user file
 		public static string[] MakeBma(Globals g, string name, int size)
 		{
-			byte[] data = new byte[size];
-			new Random(size).NextBytes(data);
-			File.WriteAllBytes(g.TempDir + name, data);
+			PlainFile(g, name, size);
 			object[] args = { "AES 256-bit", "password", "30", g.TempDir + name, g.TempDir + Path.GetFileNameWithoutExtension(name) + ".bma", g.TempDir + Path.GetFileNameWithoutExtension(name) + ".bmc", g.TempDir + Email + ".txt", "" };
 			typeof(CmnUpload).GetMethod("EncryptAndSave", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new CmnUpload(g), args);
 			return new string[] { (string) args[4], (string) args[5], (string) args[7] };
