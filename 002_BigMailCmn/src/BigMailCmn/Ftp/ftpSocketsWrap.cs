@@ -258,7 +258,7 @@ namespace BigMailCmn.Ftp {
 
         private void Command(string command, int expected, string[] reply) {
             int code = this.Send(command, reply);
-            // 1xx and 2xx replies within the same hundred count as the expected one
+            // a reply of the same class (its first digit) counts as the expected one
             if (code / 100 != expected / 100) {
                 throw new Exception(reply[0]);
             }
