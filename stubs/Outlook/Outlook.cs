@@ -9,18 +9,13 @@ namespace Microsoft.Office.Interop.Outlook
 {
 	public enum OlAttachmentType
 	{
-		olByValue = 1,
-		olByReference = 4,
-		olEmbeddeditem = 5,
-		olOLE = 6
+		olByValue = 1
 	}
 
 	public enum OlEditorType
 	{
 		olEditorText = 1,
-		olEditorHTML = 2,
-		olEditorRTF = 3,
-		olEditorWord = 4
+		olEditorHTML = 2
 	}
 
 	public class Application
@@ -52,13 +47,9 @@ namespace Microsoft.Office.Interop.Outlook
 		private Attachments parent;
 		private string fileName;
 
-		// The file the attachment was made from
-		public string PathName;
-
 		public Attachment(Attachments Parent, string Source, string DisplayName)
 		{
 			parent = Parent;
-			PathName = Source;
 			fileName = DisplayName != null ? DisplayName : Path.GetFileName(Source);
 		}
 
@@ -76,11 +67,6 @@ namespace Microsoft.Office.Interop.Outlook
 	public class Attachments : IEnumerable
 	{
 		private ArrayList items = new ArrayList();
-
-		public int Count
-		{
-			get { return items.Count; }
-		}
 
 		public Attachment Add(object Source, object Type, object Position, object DisplayName)
 		{

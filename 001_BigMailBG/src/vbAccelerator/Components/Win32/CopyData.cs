@@ -107,11 +107,6 @@ namespace vbAccelerator.Components.Win32
 			}
 		}
 
-		public string ChannelName
-		{
-			get { return channelName; }
-		}
-
 		private string PortFile
 		{
 			get { return Path.Combine(Path.GetTempPath(), channelName + ".channel"); }
