@@ -34,7 +34,7 @@ namespace BigMail.Tests
 			s.saveSetting("Server type", "ftp");
 			ArrayList servers = new ArrayList();
 			servers.Add(new string[] { "ftp.local", "21", "false", "up/", "true", "pw", "user", "down/", "false", "pwA", "userA", "true", "ftp" });
-			servers.Add(new string[] { "web.local", null, null, null, null, null, null, null, null, null, null, null, "http" });
+			servers.Add(new string[] { "http://127.0.0.1:8080/", null, null, null, null, null, null, null, null, null, null, null, "http" });
 			s.saveServerArray(servers);
 
 			ArrayList back = s.getServerArray();

@@ -168,9 +168,10 @@ namespace BigMailCmn {
                 // layout back.
                 foreach (string[] server in serverArray) {
                     // The server name becomes a subkey name, so two entries with the same name end
-                    // up in one key and the later values overwrite the earlier ones.
-                    regServer.CreateSubKey(server[0]);
-                    serz = regServer.OpenSubKey(server[0], true);
+                    // up in one key and the later values overwrite the earlier ones. It is escaped,
+                    // so an http address keeps its "/" out of the key path.
+                    regServer.CreateSubKey(Uri.EscapeDataString(server[0]));
+                    serz = regServer.OpenSubKey(Uri.EscapeDataString(server[0]), true);
 
                     // Only "ftp" and "http" are stored. Any other type gets an empty subkey, which
                     // is read back as a row with every field except the name null.
@@ -237,7 +238,7 @@ namespace BigMailCmn {
                 foreach (string s in serverKeys) {
   
                     key = regMail.OpenSubKey(s);
-                    serverArray[0] = s;
+                    serverArray[0] = Uri.UnescapeDataString(s);
 
                     switch (Convert.ToString(key.GetValue("Server type"))) {
 
