@@ -22,7 +22,7 @@ namespace BigMailCmn
 			this.btnCancel = new Button();
 
 			this.lblPrompt.Location = new Point(12, 9);
-			this.lblPrompt.Size = new Size(300, 40);
+			this.lblPrompt.Size = new Size(300, 46);
 			this.lblPrompt.Text = prompt;
 
 			this.txtInput.Location = new Point(12, 55);
