@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -13,7 +14,7 @@ namespace BigMail.Tests
 {
 	/// <summary>
 	/// The BigMail server stand-in and pyftpdlib, each on 127.0.0.1 with a folder of its own,
-	/// ended by their ids when the tests are done.
+	/// ended by their ids when the tests are done; the folders that the tests made are deleted then.
 	/// </summary>
 	public class Servers : IDisposable
 	{
@@ -27,6 +28,7 @@ namespace BigMail.Tests
 		public const string FtpPassword = "secret";
 		private readonly Process http;
 		private readonly Process ftp;
+		private static readonly List<string> folders = new List<string>();
 
 		public Servers()
 		{
@@ -45,6 +47,10 @@ namespace BigMail.Tests
 			{
 				try { Process.GetProcessById(p.Id).Kill(); } catch { }
 			}
+			foreach (string dir in folders)
+			{
+				try { Directory.Delete(dir, true); } catch { }
+			}
 		}
 
 		// A folder of its own, with the trailing separator that the code's paths expect
@@ -52,6 +58,7 @@ namespace BigMail.Tests
 		{
 			string dir = Path.Combine(Path.GetTempPath(), "bigmail-test-" + Guid.NewGuid().ToString("N")) + "/";
 			Directory.CreateDirectory(dir);
+			folders.Add(dir);
 			return dir;
 		}
 

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace BigMail.Tests
 {
+	[Collection("servers")]
 	public class SettingsTests
 	{
 		public SettingsTests()

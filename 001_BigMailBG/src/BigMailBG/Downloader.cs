@@ -94,7 +94,6 @@ namespace BigMailBG
 								rate = HW.Rate.ToString();
 							}
 							Thread.Sleep(1);
-							Application.DoEvents();
 						}
 
 						Download.EndInvoke(out downloadResult, iar);
@@ -124,7 +123,6 @@ namespace BigMailBG
 								rate = FW.Rate.ToString();
 							}
 							Thread.Sleep(1);
-							Application.DoEvents();
 						}
 
 						Download.EndInvoke(out downloadResult, iar);

@@ -102,10 +102,8 @@ namespace BigMailBG
 								kbtot = (FW.BytesTotal/1024).ToString();
 								rate = FW.Rate.ToString();
 							}
-							// Polls every millisecond and pumps messages so the caller stays
-							// responsive until the async upload completes.
+							// Polls every millisecond until the async upload completes.
 							Thread.Sleep(1);
-							Application.DoEvents();
 						}
 
 						// EndInvoke rethrows any exception from the upload, which the outer catch
@@ -138,7 +136,6 @@ namespace BigMailBG
 								rate = HW.Rate.ToString();
 							}
 							Thread.Sleep(1);
-							Application.DoEvents();
 						}
 
 						Upload.EndInvoke(out uploadResult, iar);
