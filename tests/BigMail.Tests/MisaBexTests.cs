@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using MisaBex.Crypto;
 using MisaBex.Logical;
 using Xunit;
@@ -28,6 +30,8 @@ namespace BigMail.Tests
 			string dir = Servers.NewFolder();
 			byte[] plain = Encoding.ASCII.GetBytes(new string('x', 62));
 			File.WriteAllBytes(dir + "in.txt", plain);
+			// an older, longer file of the same name is replaced
+			File.WriteAllBytes(dir + "out.bma", new byte[1000]);
 			CryptoWrap cw = new CryptoWrap();
 			int id;
 
@@ -44,6 +48,24 @@ namespace BigMail.Tests
 			Assert.Equal(crc, cw.getFileCrc(dir + "out.bma", size));
 			cw.Decrypt(dir + "out.bma", dir + "back.txt", "AES 256-bit", "pass", size, out id);
 			Assert.Equal(plain, File.ReadAllBytes(dir + "back.txt"));
+
+			// a wrong password fails instead of giving a file
+			Assert.ThrowsAny<Exception>(() => cw.Decrypt(dir + "out.bma", dir + "wrong.txt", "AES 256-bit", "wrong", size, out id));
+
+			// a length past the end of the file takes the file as it is
+			cw.Encrypt(dir + "in.txt", dir + "whole.bma", "AES 256-bit", "pass", out id);
+			Assert.True(Task.Run(() => cw.Decrypt(dir + "whole.bma", dir + "back2.txt", "AES 256-bit", "pass", size + 100, out id)).Wait(20000));
+			Assert.Equal(plain, File.ReadAllBytes(dir + "back2.txt"));
+		}
+
+		[Fact]
+		public void CrcIsTheStandardCrc32OfEachStream()
+		{
+			CRC crc = new CRC();
+			byte[] check = Encoding.ASCII.GetBytes("123456789");
+			Assert.Equal("CBF43926", crc.crcToString(crc.ComputeHash(new MemoryStream(check), 0)));
+			// the same instance starts afresh
+			Assert.Equal("CBF43926", crc.crcToString(crc.ComputeHash(new MemoryStream(check), 0)));
 		}
 
 		[Fact]
@@ -52,7 +74,7 @@ namespace BigMail.Tests
 			Logic l = new Logic();
 			byte[] b = l.Int2Byte(0x01020304);
 			Assert.Equal(new byte[] { 1, 2, 3, 4 }, b);
-			Assert.Equal(0x04030201, l.Byte2Int(b));
+			Assert.Equal(0x01020304, l.Byte2Int(b));
 
 			string s = "a;b;-;c";
 			Assert.Equal("a", l.nextSubString(ref s, ";"));

@@ -46,7 +46,7 @@ namespace MisaBex.Crypto
 					// Specifically:
 					//       MOD2 division, GF(2) field.
 					if ((currValue & 1) == 1)
-						currValue = ((currValue >> 1) ^ 0x04C11DB7);
+						currValue = ((currValue >> 1) ^ 0xEDB88320);
 					else
 						currValue >>= 1;
 				}
@@ -110,6 +110,7 @@ namespace MisaBex.Crypto
 		{
 			byte[] finalHash = new byte[4];
 			ulong finalCRC = m_crc ^ AllOnes;
+			m_crc = AllOnes;
             
 			finalHash[0] = (byte)((finalCRC >> 24) & 0xFF);
 			finalHash[1] = (byte)((finalCRC >> 16) & 0xFF);

@@ -226,12 +226,14 @@ namespace MisaBex.Crypto
 				MS, Alg.CreateDecryptor (Key, IV), 
 				CryptoStreamMode.Read);
 			
-			CRS.Read(decBytes, 0, decBytes.Length);
+			int read = 0, n;
+			while((n = CRS.Read(decBytes, read, decBytes.Length - read)) > 0)
+				read += n;
 			byte[] bb = MS.ToArray();
 
 			byte[] decByte = new byte[4];
 			for (int i =0;i<4;i++)
-				decByte[i] = bb[3-i];
+				decByte[i] = bb[i];
 
             MisaBex.Logical.Logic logic = new Logical.Logic();
             int decInt = logic.Byte2Int(decByte);
@@ -325,7 +327,7 @@ namespace MisaBex.Crypto
 				if(decLength == 0)
 					fileSize = FileIn.Length;
 				else
-					fileSize = decLength;
+					fileSize = Math.Min(decLength, FileIn.Length);
 
 				int bytesRead;
 				string FileCrc = getCrc();
@@ -365,6 +367,8 @@ namespace MisaBex.Crypto
 				}
 				catch
 				{
+					// a wrong password or a damaged file fails the final block
+					throw;
 				}
 				status = "Done";
 				return FileCrc;
@@ -558,7 +562,7 @@ namespace MisaBex.Crypto
 
 				//Convert string into UTF encoded array of bytes
 				byte[] bIn;
-				switch(format)
+				switch(format.ToLower())
 				{
 					case "hex":
 						if(stringIn == "")
@@ -632,7 +636,7 @@ namespace MisaBex.Crypto
 				
 				// Created the stream for reading/writing 
 				crypto.CreateFileStreamIn(FileIn, FileMode.Open, FileAccess.Read);
-				crypto.CreateFileStreamOut(FileOut, FileMode.OpenOrCreate, FileAccess.Write);
+				crypto.CreateFileStreamOut(FileOut, FileMode.Create, FileAccess.Write);
 
 				ret += crypto.EncryptFile(Alg, Password);
 
@@ -798,7 +802,8 @@ namespace MisaBex.Crypto
 		#region Wrapper methods
 		public void EndCrypt()
 		{
-			crypto.Stop = true;
+			if(crypto != null)
+				crypto.Stop = true;
 		}
 		#endregion
 

@@ -23,7 +23,7 @@ namespace MisaBex.Logical
 		public int Byte2Int(byte[] byteNum)
 		{
             int intResult = 0;
-            for (int i = 3; i >= 0; i--)
+            for (int i = 0; i < 4; i++)
             {
                 intResult <<= 8;
                 intResult ^= byteNum[i];
