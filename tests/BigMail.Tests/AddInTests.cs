@@ -63,7 +63,7 @@ namespace BigMail.Tests
 			PlainFile(g, "report.pdf", 20000);
 			int[] before = ProcessIds();
 
-			new CmnUpload(g).UploadAndMail(g.TempDir + "report.pdf", "AES 256-bit", "secret", "30", "friend@example.com", "The report", "Here it is");
+			new CmnUpload(g).UploadAndMail(g.TempDir + "report.pdf", "AES 256-bit", "secret", "30", "friend@example.com", "Über den Bericht", "Here it is");
 			string[] started = EndBigMailBG(before);
 
 			string bma = Directory.GetFiles(g.TempDir.TrimEnd('\\'), "report_*.bma").Single();
@@ -75,8 +75,8 @@ namespace BigMail.Tests
 			if (type == "http")
 			{
 				Assert.Equal(emails + 1, Emails().Length);
-				string email = Encoding.ASCII.GetString(new CryptoWrap().Decrypt(File.ReadAllBytes(Emails().OrderBy(File.GetLastWriteTime).Last()), "Rijndael", "Rij_Email"));
-				Assert.Equal(new[] { Email, "friend@example.com", "The report", Path.GetFileName(bma), "report.pdf", "Here it is" }, email.Split(new[] { "\r\n" }, StringSplitOptions.None));
+				string email = Encoding.UTF8.GetString(new CryptoWrap().Decrypt(File.ReadAllBytes(Emails().OrderBy(File.GetLastWriteTime).Last()), "Rijndael", "Rij_Email"));
+				Assert.Equal(new[] { Email, "friend@example.com", "Über den Bericht", Path.GetFileName(bma), "report.pdf", "Here it is" }, email.Split(new[] { "\r\n" }, StringSplitOptions.None));
 			}
 
 			// what BigMailBG does with the .bma it was given
@@ -123,6 +123,7 @@ namespace BigMail.Tests
 			public Outlook.MailItem Mail;
 			public string Save;
 			public byte[] Plain;
+			public Exception Error;
 		}
 
 		// A file uploaded as an attachment, then retrieved from its .bmc with the password; the
@@ -147,7 +148,7 @@ namespace BigMail.Tests
 			CopyData copyData = new CopyData();
 			System.Threading.Timer later = new System.Threading.Timer(s => new Downloader(g, new Logger(g)).StartDownload(config, ref copyData), null, 1500, Timeout.Infinite);
 
-			new CmnDownload(g).DownloadAttachment(d.Mail, bmc, config, password, "data.bmc", d.Save, true, true, true, bmcPath);
+			d.Error = Record.Exception(() => new CmnDownload(g).DownloadAttachment(d.Mail, bmc, config, password, "data.bmc", d.Save, true, true, true, bmcPath));
 			Assert.EndsWith("BigMailBG.exe download " + bmcPath + " ", EndBigMailBG(before).Single());
 			return d;
 		}
@@ -162,6 +163,7 @@ namespace BigMail.Tests
 
 			Download d = Retrieve(g, "password");
 
+			Assert.Null(d.Error);
 			Assert.Equal(d.Plain, File.ReadAllBytes(d.Save + "data.bin"));
 			Assert.Equal(new[] { "data.bin" }, d.Mail.Attachments.Cast<Outlook.Attachment>().Select(a => a.FileName));
 			Assert.True(d.Mail.Saved);
@@ -188,6 +190,7 @@ namespace BigMail.Tests
 			}
 
 			Assert.Equal(2, asked);
+			Assert.Null(d.Error);
 			Assert.Equal(d.Plain, File.ReadAllBytes(d.Save + "data.bin"));
 		}
 
@@ -201,6 +204,7 @@ namespace BigMail.Tests
 				d = Retrieve(g, "wrong");
 			}
 
+			Assert.Equal("Error decrypting: Cancelled by user.", d.Error.Message);
 			Assert.False(File.Exists(d.Save + "data.bin"));
 			Assert.Equal(new[] { "data.bmc" }, d.Mail.Attachments.Cast<Outlook.Attachment>().Select(a => a.FileName));
 		}
@@ -216,6 +220,7 @@ namespace BigMail.Tests
 				File.WriteAllBytes(bma, data);
 			});
 
+			Assert.StartsWith("CRC error", d.Error.Message);
 			Assert.False(File.Exists(d.Save + "data.bin"));
 			Assert.Equal(new[] { "data.bmc" }, d.Mail.Attachments.Cast<Outlook.Attachment>().Select(a => a.FileName));
 		}
@@ -229,8 +234,10 @@ namespace BigMail.Tests
 			int emails = Emails().Length;
 			int[] before = ProcessIds();
 
-			new CmnUpload(g).UploadAndMail(g.TempDir + "lost.txt", "AES 256-bit", "secret", "30", "friend@example.com", "s", "m");
+			Exception e = Record.Exception(() => new CmnUpload(g).UploadAndMail(g.TempDir + "lost.txt", "AES 256-bit", "secret", "30", "friend@example.com", "s", "m"));
 			EndBigMailBG(before);
+
+			Assert.StartsWith("Your details could not be found", e.Message);
 
 			Assert.Empty(Directory.GetFiles(g.TempDir.TrimEnd('\\'), "lost*.bma"));
 			Assert.Equal(emails, Emails().Length);
@@ -244,15 +251,17 @@ namespace BigMail.Tests
 			Registered(Header + "01/01/2026;30;old_1.bma;old.bin;AES 256-bit;9437184;0;1\r\n");
 			g.Registered = "Freeware";
 			PlainFile(g, "big.bin", 2000000);
-			int emails = Emails().Length;
+			Outlook.MailItem mail = new Outlook.MailItem();
+			Outlook.Attachment big = mail.Attachments.Add(g.TempDir + "big.bin", Outlook.OlAttachmentType.olByValue, 1, "big.bin");
 			int[] before = ProcessIds();
 
-			new CmnUpload(g).UploadAndMail(g.TempDir + "big.bin", "AES 256-bit", "secret", "30", "friend@example.com", "s", "m");
+			// the attachment is already replaced by its descriptor, so the caller is told
+			Exception e = Record.Exception(() => new CmnUpload(g).UploadAttachment(new Outlook.Application(), mail, big, "AES 256-bit", "secret", "30"));
 			EndBigMailBG(before);
 
+			Assert.Contains("exceed the 10 megabytes", e.Message);
 			Assert.Single(Directory.GetFiles(g.TempDir.TrimEnd('\\'), "big_*.bma"));
 			Assert.DoesNotContain("big_", UserFileOn(g));
-			Assert.Equal(emails, Emails().Length);
 		}
 	}
 }

@@ -51,6 +51,8 @@ namespace BigMail.Tests
 			{
 				try { Directory.Delete(dir, true); } catch { }
 			}
+			// no setting is left pointing into those folders
+			ClearSettings();
 		}
 
 		// A folder of its own, with the trailing separator that the code's paths expect

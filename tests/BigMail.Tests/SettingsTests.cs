@@ -108,6 +108,13 @@ namespace BigMail.Tests
 			Assert.Equal("true", g.Notify);
 			// the long name of a Linux path is the path itself
 			Assert.Equal(temp, g.TempDir);
+
+			// a folder that cannot be made gives way to a new one
+			File.WriteAllText(temp + "file", "");
+			s.saveSetting("Temp Dir", temp + "file/sub/");
+			new SettingsInit().Initialise(g);
+			Assert.NotEqual(temp + "file/sub/", g.TempDir);
+			Assert.True(Directory.Exists(g.TempDir));
 		}
 	}
 }

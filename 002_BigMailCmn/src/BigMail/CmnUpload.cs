@@ -77,9 +77,9 @@ namespace BigMail
 					}
 				}
 			}
-			catch (System.Exception)
+			catch (System.Exception e)
 			{
-				return;
+				throw new System.Exception(e.Message);
 			}
 			finally
 			{
@@ -140,12 +140,12 @@ namespace BigMail
 				
 				if( uploaded )
 				{
-					bool.Parse(gVar.CloseWhenFinished);
+					finished = bool.Parse(gVar.CloseWhenFinished);
 				}
 			}
-			catch (System.Exception )
+			catch (System.Exception e)
 			{
-				return;
+				throw new System.Exception(e.Message);
 			}
 			finally
 			{
@@ -598,7 +598,7 @@ namespace BigMail
 
 					if (mailItem.GetInspector.EditorType != Outlook.OlEditorType.olEditorHTML)
 					{
-						blurb = "<html><body>" + bodyContents + blurb.Replace("\r\n", "<br>") + "</body></html>";
+						blurb = "<html><body>" + bodyContents + System.Net.WebUtility.HtmlEncode(blurb).Replace("\r\n", "<br>") + "</body></html>";
 					}
 					else
 					{
@@ -620,7 +620,7 @@ namespace BigMail
 		{
 			Application.DoEvents();
 			string toSend = gVar.UsersEmail + "\r\n" + recipients + "\r\n" + subject + "\r\n" + attachments + "\r\n" + originals + "\r\n" + message;
-			byte[] plainData1 = System.Text.Encoding.ASCII.GetBytes(toSend);
+			byte[] plainData1 = System.Text.Encoding.UTF8.GetBytes(toSend);
 			CryptoWrap CW = new CryptoWrap();
 			byte[] encArr = CW.Encrypt(plainData1, "Rijndael", "Rij_Email");
 			FileStream fsw = new FileStream(gVar.TempDir + "temp_email.bme", FileMode.Create);

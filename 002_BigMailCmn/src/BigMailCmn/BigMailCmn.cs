@@ -265,6 +265,7 @@ namespace BigMailCmn {
                     }
 
                     array.Add(serverArray);
+                    key.Close();
                     // A fresh array is needed for each server because ArrayList stores the
                     // reference. Reusing one array would make every entry the same row.
                     serverArray = null;
@@ -272,6 +273,7 @@ namespace BigMailCmn {
 
                 }
 
+                if (regMail != null) regMail.Close();
                 return array;  
 
             }
@@ -762,8 +764,12 @@ namespace BigMailCmn {
             
                 // if directory doesnt exist - try to create it
                 if (!Directory.Exists(val)) {
-                    // Throws if the path cannot be created; this is not caught within Initialise.
-                    Directory.CreateDirectory(val);
+                    // A path that cannot be created is not writeable, so a new tempDir is made below.
+                    try {
+                        Directory.CreateDirectory(val);
+                    }
+                    catch {
+                    }
                 }
 
                 // if user has access to directory, all fine

@@ -146,14 +146,15 @@ namespace BigMailCmn
 					if (this.Bmc) attach.Delete();
 				}
 			}
-			catch
+			catch (Exception e)
 			{
+				throw new Exception(e.Message);
 			}
 			finally
 			{
 				try
 				{
-					if (File.Exists(this.gVar.TempDir + BmaFile) && HW.Status == "Done")
+					if (File.Exists(this.gVar.TempDir + BmaFile) && (HW == null || HW.Status == "Done"))
 					{
 						File.Delete(this.gVar.TempDir + BmaFile);
 					}
@@ -164,7 +165,7 @@ namespace BigMailCmn
 
 				try
 				{
-					if (File.Exists(this.gVar.TempDir + BmcFile) && HW.Status == "Done")
+					if (File.Exists(this.gVar.TempDir + BmcFile) && (HW == null || HW.Status == "Done"))
 					{
 						File.Delete(this.gVar.TempDir + BmcFile);
 					}
@@ -212,6 +213,7 @@ namespace BigMailCmn
 				string slnCmd = "download \"" + bmcPath + "\"";
 
 				Process process1 = Process.Start(path + "BigMailBG.exe", slnCmd);
+				if (process1 != null) process1.Dispose();
 
 				long lastLength = 0;
 				long readLength = 0;
@@ -279,7 +281,7 @@ namespace BigMailCmn
 			}
 			catch (Exception e)
 			{
-				return false;
+				throw new Exception("Error downloading: " + e.Message);
 			}
 		}
 
