@@ -204,21 +204,40 @@ namespace BigMail.Tests
 		{
 			Globals g = MakeGlobals(servers, "http");
 			string[] files = MakeBma(g, "late.txt", 1000);
+			string[] other = MakeBma(g, "other.txt", 1000);
 			// the server is not there, so neither transfer finishes
 			g.Server = "http://127.0.0.1:" + Servers.FreePort() + "/";
 			frmBigmailBG f = MakeForm(g);
+			Call(f, "ProcessArgs", new object[] { new[] { "upload", other[0] } });
 			Call(f, "ProcessArgs", new object[] { new[] { "upload", files[0] } });
 			Call(f, "ProcessArgs", new object[] { new[] { "download", files[1] } });
+			Assert.Equal(new[] { other[0], files[0] }, File.ReadAllLines(g.TempDir + "uploads.dat"));
 			File.WriteAllText(g.TempDir + "uploads.dat", "");
 
+			// the window's close button minimises
+			CancelEventArgs close = new FormClosingEventArgs(CloseReason.UserClosing, false);
+			Call(f, "frmBigmailBG_Closing", f, close);
+			Assert.True(close.Cancel);
+
+			// an exit that is called off in a delete batch keeps the transfers
 			Set(f, "CancelClose", false);
+			Set(f, "Deleting", true);
+			close = new CancelEventArgs();
+			using (Answer(form => form.DialogResult = DialogResult.No))
+			{
+				Call(f, "frmBigmailBG_Closing", f, close);
+			}
+			Assert.True(close.Cancel);
+			Assert.Equal(2, Transfers(f, "Uploads").Count);
+
+			Set(f, "Deleting", false);
 			Call(f, "frmBigmailBG_Closing", f, new CancelEventArgs());
-			Assert.Equal(files[0], File.ReadAllText(g.TempDir + "uploads.dat").Trim());
+			Assert.Equal(new[] { other[0], files[0] }, File.ReadAllLines(g.TempDir + "uploads.dat"));
 			Assert.Equal(files[1], File.ReadAllText(g.TempDir + "downloads.dat").Trim());
 
 			frmBigmailBG next = MakeForm(g);
 			Call(next, "LoadTables");
-			Assert.Equal(files[0], ((ArrayList) Transfers(next, "Uploads")[0])[2]);
+			Assert.Equal(files[0], ((ArrayList) Transfers(next, "Uploads")[1])[2]);
 			Assert.Equal(files[1], ((ArrayList) Transfers(next, "Downloads")[0])[2]);
 		}
 

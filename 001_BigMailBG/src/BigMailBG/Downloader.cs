@@ -22,6 +22,7 @@ namespace BigMailBG
 		private string kbtot = "";
 		private string rate = "";
 		private CopyData cData;
+		private System.Threading.Timer downloadTimer;
 
 		public Downloader(BigMailCmn.Globals GV, Logger log)
 		{
@@ -37,7 +38,7 @@ namespace BigMailBG
 				Details = details;
 				filename = Details[9];
 				// One-shot timer, as in Uploader: the download runs on a thread-pool thread.
-				System.Threading.Timer downloadTimer = new System.Threading.Timer(new TimerCallback(DownloadBma), null, 1, Timeout.Infinite);
+				downloadTimer = new System.Threading.Timer(new TimerCallback(DownloadBma), null, 1, Timeout.Infinite);
 			}
 			catch(Exception e)
 			{

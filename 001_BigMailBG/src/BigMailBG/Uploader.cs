@@ -24,6 +24,7 @@ namespace BigMailBG
 		private string rate = "";
 		private CopyData cData;
 		private string BmaPath = "";
+		private System.Threading.Timer uploadTimer;
 
 		public Uploader(BigMailCmn.Globals GV, Logger log)
 		{
@@ -40,8 +41,9 @@ namespace BigMailBG
 				BmaPath = bmaPath;
 				filename = Details[9];
 				// One-shot timer: fires once after 1 ms and never repeats, so the upload runs on a
-				// thread-pool thread and StartUpload returns at once.
-				System.Threading.Timer uploadTimer = new System.Threading.Timer(new TimerCallback(UploadBma), null, 1, Timeout.Infinite);
+				// thread-pool thread and StartUpload returns at once. The field keeps it from being
+				// collected before it fires.
+				uploadTimer = new System.Threading.Timer(new TimerCallback(UploadBma), null, 1, Timeout.Infinite);
 			}
 			catch(Exception e)
 			{

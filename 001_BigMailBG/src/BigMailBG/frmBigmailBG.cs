@@ -1666,7 +1666,7 @@ namespace BigMailBG
 							lvItem.iSubItem = 7; //pause/resume
 							lvItem.pszText = "";
 							lvItem.mask = LVIF_TEXT | LVIF_IMAGE;
-							lvItem.iImage = 0;
+							lvItem.iImage = 1;
 
 							OAKControls.OAKListView.SendMessage(listDownloads.Handle, LVM_SETITEM, 0, ref lvItem);
 
@@ -1683,7 +1683,7 @@ namespace BigMailBG
 							lptItem.iSubItem = 7; //pause/resume
 							lptItem.pszText = "";
 							lptItem.mask = LVIF_TEXT | LVIF_IMAGE;
-							lptItem.iImage = 1;
+							lptItem.iImage = 0;
 
 							OAKControls.OAKListView.SendMessage(listDownloads.Handle, LVM_SETITEM, 0, ref lptItem);
 
@@ -1745,7 +1745,36 @@ namespace BigMailBG
 				// shutdown from Load; any other close request takes the minimise branch.
 				if(!CancelClose)
 				{
-					if(this.Uploads != null && this.Downloads != null)
+					// A delete batch runs in the middle of a DoEvents polling loop, so closing
+					// during it would abandon a half-rewritten user file. The user must confirm
+					// first.
+					if(Deleting)
+					{
+						DialogResult result = MessageBox.Show("BIGMAIL is busy deleting files.\r\nDo you wish to close anyway?", "BIGMAIL", MessageBoxButtons.YesNo);
+
+						if(result == DialogResult.Yes)
+						{
+							if(this.FW != null)
+							{
+								// EndTransfer on the active wrapper lets the polling loop in
+								// btnDelete_Click finish.
+								this.FW.EndTransfer();
+							}
+
+							if(this.HW !=null)
+							{
+								this.HW.EndTransfer();
+							}
+
+							Application.DoEvents();
+						}
+						else
+						{
+							e.Cancel = true;
+						}
+					}
+
+					if(!e.Cancel && this.Uploads != null && this.Downloads != null)
 					{
 						// The pending lists are written before the transfers are stopped and
 						// removed, so unfinished transfers reload on the next start.
@@ -1780,38 +1809,12 @@ namespace BigMailBG
                         this.Uploads = null;
 						this.Downloads = null;
 					}
-
-					// A delete batch runs in the middle of a DoEvents polling loop, so closing
-					// during it would abandon a half-rewritten user file. The user must confirm
-					// first.
-					if(Deleting)
-					{
-						DialogResult result = MessageBox.Show("BIGMAIL is busy deleting files.\r\nDo you wish to close anyway?", "BIGMAIL", MessageBoxButtons.YesNo);
-
-						if(result == DialogResult.Yes)
-						{
-							if(this.FW != null)
-							{
-								// EndTransfer on the active wrapper lets the polling loop in
-								// btnDelete_Click finish.
-								this.FW.EndTransfer();
-							}
-
-							if(this.HW !=null)
-							{
-								this.HW.EndTransfer();
-							}
-
-							Application.DoEvents();
-						}
-						else
-						{
-							e.Cancel = true;
-						}
-					}
 				}
 				else
 				{
+					// Only the user's close minimises (Mono gives no close reason); any other,
+					// such as Windows ending the session, still closes.
+					e.Cancel = !(e is FormClosingEventArgs) || ((FormClosingEventArgs) e).CloseReason == CloseReason.UserClosing;
 					this.WindowState = FormWindowState.Minimized;
                 }
 			}
@@ -1939,7 +1942,7 @@ namespace BigMailBG
 
 								if(!Exists)
 								{
-									StreamWriter sw = File.CreateText(upfile);
+									StreamWriter sw = File.AppendText(upfile);
 									sw.WriteLine(args[1]);
 									sw.Close();
 
@@ -1976,7 +1979,7 @@ namespace BigMailBG
 
 								if(!Exists)
 								{
-									StreamWriter sw = File.CreateText(downfile);
+									StreamWriter sw = File.AppendText(downfile);
 									sw.WriteLine(args[1]);
 									sw.Close();
 
